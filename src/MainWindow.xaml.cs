@@ -21,7 +21,7 @@ namespace FreeVideoConverter;
 
 public partial class MainWindow : Window
 {
-    private static readonly IReadOnlyList<ConversionPreset[]> OutputPages = PresetCatalog.All.Chunk(4).ToList();
+    private static readonly List<ConversionPreset[]> OutputPages = PresetCatalog.All.Chunk(4).ToList();
     private readonly ObservableCollection<MediaItem> _mediaItems = [];
     private readonly SettingsService _settingsService = new();
     private readonly AppSettings _appSettings;
@@ -37,6 +37,9 @@ public partial class MainWindow : Window
 
     public MainWindow()
     {
+        // The theme comes first, so that the styles the view is based on are the theme's.
+        _appSettings = _settingsService.Load();
+        ThemeService.Current.Apply(_appSettings.ThemeMode);
         InitializeComponent();
         LocalizationService.MarkLiveText(OverallStatusText);
         LocalizationService.MarkLiveText(QueueCountText);
@@ -44,8 +47,6 @@ public partial class MainWindow : Window
         MediaList.ItemsSource = _mediaItems;
         PresetCombo.ItemsSource = PresetCatalog.All;
         LanguageCombo.ItemsSource = LocalizationService.Languages;
-        _appSettings = _settingsService.Load();
-        ThemeService.Current.Apply(_appSettings.ThemeMode);
         OutputFolderText.Text = _appSettings.OutputDirectory;
         PresetCombo.SelectedItem = PresetCatalog.All.FirstOrDefault(preset => preset.Id == _appSettings.LastPresetId) ?? PresetCatalog.All[0];
         SelectComboByContent(ResolutionCombo, _appSettings.Resolution, 0);
@@ -370,10 +371,7 @@ public partial class MainWindow : Window
 
     private void SaveRecovery()
     {
-        try
-        {
-            _settingsService.SaveRecovery(_mediaItems.Where(item => item.Status != MediaStatus.Done).Select(item => item.Path));
-        }
+        try { _settingsService.SaveRecovery(_mediaItems.Where(item => item.Status != MediaStatus.Done).Select(item => item.Path)); }
         catch { }
     }
 }

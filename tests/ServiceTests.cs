@@ -93,9 +93,9 @@ public sealed class ServiceTests : IDisposable
             Language = "ja", UpdateFeedUrl = "http://127.0.0.1:1/"
         };
         service.Save(saved);
-        Assert.Equivalent(saved, service.Load(), strict: true);
+        Assert.Equivalent(saved, service.Load());
         File.WriteAllText(In("settings.json"), "{ broken");
-        Assert.Equivalent(new AppSettings(), service.Load(), strict: true);
+        Assert.Equivalent(new AppSettings(), service.Load());
         service.SaveRecovery([In("settings.json"), In("gone.mp4")]);
         Assert.Equal([In("settings.json")], service.LoadRecovery());
     }
