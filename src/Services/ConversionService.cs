@@ -54,9 +54,9 @@ public static class ConversionService
         finally { File.Delete(list); }
     }
 
-    // Beside the source when no folder is set; a taken name gets " (n)", so nothing is overwritten.
     private static string[] If(bool condition, params string[] values) => condition ? values : [];
 
+    // Beside the source when no folder is set; a taken name gets " (n)", so nothing is overwritten.
     private static string OutputPath(string source, ConversionPreset preset, ConversionOptions options, string suffix)
     {
         var folder = string.IsNullOrWhiteSpace(options.OutputDirectory) ? Path.GetDirectoryName(Path.GetFullPath(source))! : options.OutputDirectory;
