@@ -55,7 +55,6 @@ public partial class MainWindow : Window
         HardwareCheck.IsChecked = _appSettings.UseHardwareAcceleration;
         MetadataCheck.IsChecked = _appSettings.PreserveMetadata;
         TracksCheck.IsChecked = _appSettings.PreserveAllTracks;
-        // An unknown value parses to the first member, Quality and ConcatDemuxer.
         Enum.TryParse(_appSettings.RateMode, out _rateMode);
         _videoBitrateKbps = _appSettings.VideoBitrateKbps;
         _targetSizeMb = _appSettings.TargetSizeMb;

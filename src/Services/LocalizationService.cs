@@ -37,6 +37,8 @@ public sealed partial class LocalizationService
         "TextKey", typeof(string), typeof(LocalizationService));
     private static readonly DependencyProperty ContentKeyProperty = DependencyProperty.RegisterAttached(
         "ContentKey", typeof(string), typeof(LocalizationService));
+    private static readonly DependencyProperty ContentArgumentsProperty = DependencyProperty.RegisterAttached(
+        "ContentArguments", typeof(object[]), typeof(LocalizationService));
     private static readonly DependencyProperty HeaderKeyProperty = DependencyProperty.RegisterAttached(
         "HeaderKey", typeof(string), typeof(LocalizationService));
     private static readonly DependencyProperty ToolTipKeyProperty = DependencyProperty.RegisterAttached(
@@ -124,6 +126,7 @@ public sealed partial class LocalizationService
         // The key is stored so that a later Apply can retranslate this content after a language
         // switch.
         target.SetValue(ContentKeyProperty, english);
+        target.SetValue(ContentArgumentsProperty, arguments);
         target.Content = Text(english, arguments);
     }
 
@@ -228,7 +231,7 @@ public sealed partial class LocalizationService
             "简体中文" => "zh-CN",
             "繁體中文" => "zh-TW",
             "español" => "es",
-            "português" => "pt-BR",
+            "português" or "português (brasil)" => "pt-BR",
             "deutsch" => "de",
             "français" => "fr",
             "日本語" => "ja",
@@ -279,7 +282,8 @@ public sealed partial class LocalizationService
             target.SetValue(keyProperty, key);
         }
         // SetCurrentValue keeps any binding or style on the property in place, unlike SetValue.
-        target.SetCurrentValue(property, Text(key));
+        target.SetCurrentValue(property, Text(key, keyProperty == ContentKeyProperty &&
+            target.GetValue(ContentArgumentsProperty) is object?[] arguments ? arguments : []));
     }
 
     private void AuditProperty(DependencyObject target, DependencyProperty property,
