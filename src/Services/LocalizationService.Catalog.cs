@@ -155,8 +155,7 @@ All files|||Все файлы
 """;
 
     // Features this program does not show have no rows.
-    private const string CropRows = "", CropAspectRows = "", AttributionRows = "", ProjectSafetyRows = "",
-        SecondRemediationRows = "", ThirdRemediationRows = "", SubtitleMediaRows = "";
+    private const string CropRows = "", CropAspectRows = "", AttributionRows = "", ProjectSafetyRows = "", SubtitleMediaRows = "";
 
     private const string ReliabilityRows = """
 zh-CN|||Retry failed|||重试失败项

@@ -77,8 +77,6 @@ public sealed partial class LocalizationService
         MergeFeatureRows(_translations, AccessibilityRows);
         MergeCompactRows(_translations, TrackRows);
         MergeCompactRows(_translations, ProductivityRows);
-        MergeCompactRows(_translations, SecondRemediationRows);
-        MergeCompactRows(_translations, ThirdRemediationRows);
         MergeCompactRows(_translations, SubtitleMediaRows);
         SharedVideoTranslations.Merge(_translations);
         EncodingTranslations.Merge(_translations);
